@@ -376,6 +376,7 @@ namespace GostCryptography
 				// получаем сертификат
 				if (isSoap)
 				{
+					signedXml.GetIdElementHandler = SOAPGetIdElement;
 					XmlNodeList nodeList2 = signedXml.KeyInfo.GetXml().GetElementsByTagName("Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
 					if (nodeList2.Count == 0)
 					{
@@ -411,7 +412,7 @@ namespace GostCryptography
 					return false;
 				}
 
-				string uri = reference.Uri;
+				string uri = reference.Uri == string.Empty ? "#" : reference.Uri;
 				if (uri == null)
 				{
 					exception = new Exception("Аттрибут Uri элемента <reference> равен null.") { Source = source };
