@@ -131,14 +131,19 @@ namespace GostCryptography.Xml
 		}
 
 		/// <summary>
-		/// Имитовставка ГОСТ 28147-89 (4 байта) ключа с UKM в качестве вектора инициализации
+		/// Имитовставка ГОСТ 28147-89 (4 байта) ключа с UKM в качестве вектора инициализации;
+		/// вектор складывается с первым блоком, как это делает режим имитовставки
 		/// </summary>
 		private static byte[] Mac(byte[] keyEncryptionKey, byte[] ukm, byte[] key)
 		{
+			byte[] data = (byte[])key.Clone();
+			for (int i = 0; i < ukm.Length; i++)
+			{
+				data[i] ^= ukm[i];
+			}
 			Gost28147Mac mac = new Gost28147Mac();
-			mac.Init(new ParametersWithSBox(new ParametersWithIV(new KeyParameter(keyEncryptionKey), ukm),
-				Gost_28147_89_SymmetricAlgorithm.SBox));
-			mac.BlockUpdate(key, 0, key.Length);
+			mac.Init(new ParametersWithSBox(new KeyParameter(keyEncryptionKey), Gost_28147_89_SymmetricAlgorithm.SBox));
+			mac.BlockUpdate(data, 0, data.Length);
 			byte[] result = new byte[mac.GetMacSize()];
 			mac.DoFinal(result, 0);
 			return result;
