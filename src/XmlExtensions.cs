@@ -28,7 +28,14 @@ namespace GostCryptography
 		public static XmlDocument ToXmlDocument(this XDocument document)
 		{
 			XmlDocument result = new XmlDocument();
-			result.LoadXml(document.Declaration + document.ToString());
+			using (XmlReader reader = document.CreateReader())
+			{
+				result.Load(reader);
+			}
+			XDeclaration declaration = document.Declaration;
+			if (declaration != null)
+				result.InsertBefore(result.CreateXmlDeclaration(declaration.Version, declaration.Encoding, declaration.Standalone),
+					result.FirstChild);
 			return result;
 		}
 
