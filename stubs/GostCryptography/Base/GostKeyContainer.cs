@@ -42,11 +42,9 @@ namespace GostCryptography.Base
 		{
 			GostKeyKind kind = GostKeyKind.Get(keyAlgorithm);
 			DerObjectIdentifier curve = new DerObjectIdentifier(kind.Curve);
-			ECKeyPairGenerator keyGenerator = new ECKeyPairGenerator("ECGOST3410");
-			keyGenerator.Init(new ECKeyGenerationParameters(new ECGost3410Parameters(
+			AsymmetricCipherKeyPair keyPair = GenerateKeyPair(new ECGost3410Parameters(
 				new ECNamedDomainParameters(curve, ECGost3410NamedCurves.GetByOid(curve)),
-				curve, new DerObjectIdentifier(kind.DigestParamSet), null), new SecureRandom()));
-			AsymmetricCipherKeyPair keyPair = keyGenerator.GenerateKeyPair();
+				curve, new DerObjectIdentifier(kind.DigestParamSet), null));
 
 			byte[] serialNumber = RandomNumberGenerator.GetBytes(8);
 			serialNumber[0] = (byte)(serialNumber[0] & 0x7F | 0x10);
@@ -64,6 +62,16 @@ namespace GostCryptography.Base
 			Directory.CreateDirectory(Folder);
 			File.WriteAllBytes(KeyPath(certificate), PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.Private).GetEncoded());
 			return certificate;
+		}
+
+		/// <summary>
+		/// Метод создает пару ключей ГОСТ Р 34.10 на заданной кривой
+		/// </summary>
+		internal static AsymmetricCipherKeyPair GenerateKeyPair(ECDomainParameters parameters)
+		{
+			ECKeyPairGenerator generator = new ECKeyPairGenerator("ECGOST3410");
+			generator.Init(new ECKeyGenerationParameters(parameters, new SecureRandom()));
+			return generator.GenerateKeyPair();
 		}
 
 		/// <summary>

@@ -14,7 +14,6 @@ namespace GostCryptography.Gost_R3410
 		public Gost_R3410_SignatureDescription()
 		{
 			KeyAlgorithm = typeof(GostAsymmetricAlgorithm).AssemblyQualifiedName;
-			DigestAlgorithm = typeof(THash).AssemblyQualifiedName;
 		}
 
 		public override HashAlgorithm CreateDigest()

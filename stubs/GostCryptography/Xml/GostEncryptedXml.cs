@@ -13,7 +13,6 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Macs;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
@@ -64,9 +63,7 @@ namespace GostCryptography.Xml
 		/// <param name="publicKey">Открытый ключ получателя</param>
 		public static byte[] EncryptKey(SymmetricAlgorithm sessionKey, GostAsymmetricAlgorithm publicKey)
 		{
-			ECKeyPairGenerator generator = new ECKeyPairGenerator("ECGOST3410");
-			generator.Init(new ECKeyGenerationParameters(publicKey.PublicKey.Parameters, new SecureRandom()));
-			AsymmetricCipherKeyPair ephemeral = generator.GenerateKeyPair();
+			AsymmetricCipherKeyPair ephemeral = GostKeyContainer.GenerateKeyPair(publicKey.PublicKey.Parameters);
 			byte[] ukm = RandomNumberGenerator.GetBytes(8);
 			byte[] keyEncryptionKey = Agree(publicKey.Kind, ephemeral.Private, publicKey.PublicKey, ukm);
 			byte[] key = sessionKey.Key;
