@@ -269,6 +269,8 @@ namespace GostCryptography
 					if (body != null)  
 						result.LoadXml(body.FirstChild.OuterXml);
 				}
+				else
+					throw new XmlException("Элемент EncryptedData отсутствует.");
 			}
 			catch (Exception ex)
 			{
