@@ -138,19 +138,19 @@ namespace GostCryptography
 										"\t</" + soapPrefix + ":Envelope>";
 				XmlDocument resultDocument = new XmlDocument();
 				resultDocument.LoadXml(headerElement);
-				using (Gost_28147_89_SymmetricAlgorithm keyEncryptionKey = new Gost_28147_89_SymmetricAlgorithm(providerType))
+				using (Gost_28147_89_SymmetricAlgorithm sessionKey = new Gost_28147_89_SymmetricAlgorithm(providerType))
 				{
 					// шифруем данные
-					byte[] cipherBytes = encryptedXml.EncryptData(documentWrapper, keyEncryptionKey, false);
+					byte[] cipherBytes = encryptedXml.EncryptData(documentWrapper, sessionKey, false);
 
 					// шифруем ключ для шифрования данных
-					byte[] encryptedSessionKey = GostEncryptedXml.EncryptKey(keyEncryptionKey, publicKey);
+					byte[] encryptedSessionKey = GostEncryptedXml.EncryptKey(sessionKey, publicKey);
 
 					// Создаем EncryptedData
 					var encryptedData = new EncryptedData
 					{
 						Type = "http://www.w3.org/2001/04/xmlenc#Content",
-						EncryptionMethod = new EncryptionMethod(keyEncryptionKey.AlgorithmName),
+						EncryptionMethod = new EncryptionMethod(sessionKey.AlgorithmName),
 						CipherData = { CipherValue = cipherBytes },
 						KeyInfo = new KeyInfo()
 					};
