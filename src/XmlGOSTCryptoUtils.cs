@@ -379,27 +379,27 @@ namespace GostCryptography
 				if (isSoap)
 				{
 					signedXml.GetIdElementHandler = SOAPGetIdElement;
-					XmlNodeList nodeList2 = signedXml.KeyInfo.GetXml().GetElementsByTagName("Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
-					if (nodeList2.Count == 0)
+					XmlNodeList tokenReferences = signedXml.KeyInfo.GetXml().GetElementsByTagName("Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+					if (tokenReferences.Count == 0)
 					{
 						exception = new XmlException("Не удалось найти ссылку на сертификат.") { Source = source };
 						return false;
 					}
-					string docPart = (nodeList2[0] as XmlElement)?.GetAttribute("URI");
-					if (string.IsNullOrWhiteSpace(docPart) || docPart[0] != '#')
+					string tokenUri = (tokenReferences[0] as XmlElement)?.GetAttribute("URI");
+					if (string.IsNullOrWhiteSpace(tokenUri) || tokenUri[0] != '#')
 					{
 						exception = new XmlException("Не удалось найти ссылку на сертификат.") { Source = source };
 						return false;
 					}
-					XmlElement xmlElement = signedXml.GetIdElement(doc, docPart.Substring(1));
-					if (xmlElement == null)
+					XmlElement tokenElement = signedXml.GetIdElement(doc, tokenUri.Substring(1));
+					if (tokenElement == null)
 					{
-						exception = new XmlException("Элемент с Id=\"" + docPart.Substring(1) + "\" отсутствует.") { Source = source };
+						exception = new XmlException("Элемент с Id=\"" + tokenUri.Substring(1) + "\" отсутствует.") { Source = source };
 						return false;
 					}
 					else
 					{
-						certificate = new X509Certificate2(Convert.FromBase64String(xmlElement.InnerText));
+						certificate = new X509Certificate2(Convert.FromBase64String(tokenElement.InnerText));
 					}
 				}
 				else
