@@ -470,8 +470,7 @@ namespace GostCryptography
 				return null;
 			}
 
-			XmlDocument origDocument = document;
-			if (origDocument.DocumentElement == null)
+			if (document.DocumentElement == null)
 			{
 				exception = new XmlException("Корневой элемент xml-документа отсутствует.") { Source = source };
 				return null;
@@ -482,7 +481,7 @@ namespace GostCryptography
 			string uri = string.Empty;
 			if (elementName != null)
 			{
-				var element = origDocument.DocumentElement.GetElementsByTagName(elementName)[0] as XmlElement;
+				var element = document.DocumentElement.GetElementsByTagName(elementName)[0] as XmlElement;
 				if (element != null)
 				{
 					element.SetAttribute("Id", id);
@@ -490,7 +489,7 @@ namespace GostCryptography
 				}
 				else
 				{
-					if (origDocument.DocumentElement.GetElementsByTagName(elementName)[0] is XmlElement == false)
+					if (document.DocumentElement.GetElementsByTagName(elementName)[0] is XmlElement == false)
 					{
 						exception = new Exception("Подписываемый элемент <" + elementName + "> отсутствует.")
 						{ Source = source };
@@ -504,11 +503,11 @@ namespace GostCryptography
 				new XmlDsigEnvelopedSignatureTransform(),
 				new XmlDsigC14NTransform()
 			};
-			XmlElement signatureElement = CalculateXmlSignature(origDocument, certificate, uri, transforms,
+			XmlElement signatureElement = CalculateXmlSignature(document, certificate, uri, transforms,
 				SignedXml.XmlDsigExcC14NTransformUrl, true);
-			origDocument.DocumentElement?.AppendChild(origDocument.ImportNode(signatureElement, true));
+			document.DocumentElement?.AppendChild(document.ImportNode(signatureElement, true));
 
-			return origDocument;
+			return document;
 		}
 
 		/// <summary>
@@ -599,8 +598,6 @@ namespace GostCryptography
 			}
 			elementWithId.Attributes.Append(xmlAttribute);
 
-			XmlDocument doc = soapDocument;
-
 			List<Transform> transforms = new List<Transform>
 			{
 				new XmlDsigExcC14NTransform() // exclusive canonicalization
@@ -608,7 +605,7 @@ namespace GostCryptography
 			XmlElement signatureElement;
 			try
 			{
-				signatureElement = CalculateXmlSignature(doc, certificate, "#" + id, transforms,
+				signatureElement = CalculateXmlSignature(soapDocument, certificate, "#" + id, transforms,
 					SignedXml.XmlDsigExcC14NTransformUrl, false, SOAPGetIdElement);
 			}
 			catch (Exception ex)
@@ -618,16 +615,16 @@ namespace GostCryptography
 			}
 
 			// подписываем само сообщение и добавляем подпись
-			doc.GetElementsByTagName("ds:Signature")[numberOfWsseSecurityElements].PrependChild(doc.ImportNode(
+			soapDocument.GetElementsByTagName("ds:Signature")[numberOfWsseSecurityElements].PrependChild(soapDocument.ImportNode(
 					signatureElement.GetElementsByTagName("SignatureValue")[0], true));
-			doc.GetElementsByTagName("ds:Signature")[numberOfWsseSecurityElements].PrependChild(doc.ImportNode(
+			soapDocument.GetElementsByTagName("ds:Signature")[numberOfWsseSecurityElements].PrependChild(soapDocument.ImportNode(
 					signatureElement.GetElementsByTagName("SignedInfo")[0], true));
 
 			// кодируем сертификат и вставляем получившуюся строку в wsse:BinarySecurityToken
-			doc.GetElementsByTagName("wsse:BinarySecurityToken")[numberOfWsseSecurityElements].InnerText =
+			soapDocument.GetElementsByTagName("wsse:BinarySecurityToken")[numberOfWsseSecurityElements].InnerText =
 					Convert.ToBase64String(certificate.RawData);
 
-			var docElement = doc.DocumentElement;
+			var docElement = soapDocument.DocumentElement;
 			if (docElement == null)
 			{
 				exception = new NullReferenceException("Корневой элемент подписанного SOAP-сообщения отсутсвует.")
@@ -637,7 +634,7 @@ namespace GostCryptography
 
 			docElement.SetAttribute("xmlns:wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
 
-			return doc;
+			return soapDocument;
 		}
 
 		public static XmlElement CalculateXmlSignature(XmlDocument document, X509Certificate2 certificate,
