@@ -129,7 +129,7 @@ namespace GostCryptography
 					soapPrefix = "soapenv";
 				}
 				XmlElement documentWrapper = document.DocumentElement;
-				string headerElement = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r" +
+				string envelopeXml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r" +
 										"<" + soapPrefix + ":Envelope xmlns:" +
 										soapPrefix + "=\"http://schemas.xmlsoap.org/soap/envelope/\">\r" +
 										"\t<" + soapPrefix + ":Header/>\r" +
@@ -137,7 +137,7 @@ namespace GostCryptography
 										"\t</" + soapPrefix + ":Body>\r" +
 										"\t</" + soapPrefix + ":Envelope>";
 				XmlDocument resultDocument = new XmlDocument();
-				resultDocument.LoadXml(headerElement);
+				resultDocument.LoadXml(envelopeXml);
 				using (Gost_28147_89_SymmetricAlgorithm sessionKey = new Gost_28147_89_SymmetricAlgorithm(providerType))
 				{
 					// шифруем данные
@@ -206,7 +206,7 @@ namespace GostCryptography
 		}
 
 		/// <summary>
-		/// Приводi серийный номер в формат подходящий для сертификатных хранилищ
+		/// Приводит серийный номер в формат подходящий для сертификатных хранилищ
 		/// </summary>
 		/// <param name="serialNumber">Серийный номер сертификата</param>
 		/// <param name="fromCryptoApiFormat">true - преобразовываем из формата без пробелов, false - обратно</param>
