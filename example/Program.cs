@@ -97,9 +97,9 @@ namespace Example
 			Print("VerifyXml", result, exception);
 		}
 
-		private static void Print(string job, object result, Exception exception)
+		private static void Print(string method, object result, Exception exception)
 		{
-			Console.WriteLine(job + ": " + (exception != null ? "ошибка: " + exception.Message : result));
+			Console.WriteLine(method + ": " + (exception != null ? "ошибка: " + exception.Message : result));
 		}
 	}
 }
