@@ -470,12 +470,6 @@ namespace GostCryptography
 				return null;
 			}
 
-			if (document.DocumentElement == null)
-			{
-				exception = new XmlException("Корневой элемент xml-документа отсутствует.") { Source = source };
-				return null;
-			}
-
 			// если задано имя подписываемого элемента, то проверяем, что элемент 
 			// существует и добавляем атрибут Id
 			string uri = string.Empty;
